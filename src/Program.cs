@@ -32,6 +32,7 @@ namespace Police.Utility
             services.AddApplicationInsightsTelemetryWorkerService(options =>
             {
                 options.ConnectionString = _appInsightsConnectionString;
+                options.EnableAzureInstanceMetadataTelemetryModule = false;
             });
 
             var serviceProvider = services.BuildServiceProvider();
@@ -41,14 +42,14 @@ namespace Police.Utility
 
             try
             {
-                if (args.Length < 2)
+                if (args.Length < 1)
                 {
                     logger.LogError("No options provided. Press any key to exit.");
                     Console.ReadKey();
                     return;
                 }
 
-                var option = args[2];
+                var option = args[0];
                 switch (option)
                 {
                     case "/ClearStart365":
