@@ -67,10 +67,10 @@ namespace Police.Utility
 
                             foreach (var start365App in totStartApps)
                             {
-                                var resurceGroups = start365App.GetResourceGroups().ToList();
-                                if (!resurceGroups.Any())
+                                var resourceGroups = start365App.GetResourceGroups().ToList();
+                                if (!resourceGroups.Any())
                                     start365Killed = true;
-                                foreach (var resourceGroup in resurceGroups)
+                                foreach (var resourceGroup in resourceGroups)
                                 {
                                     await resourceGroup.StartTerminateAsync();
                                 }
@@ -129,8 +129,8 @@ namespace Police.Utility
 
                             foreach (var runningApp in apps)
                             {
-                                var resurceGroups = runningApp.processStatus.GetResourceGroups().ToList();
-                                foreach (var resourceGroup in resurceGroups)
+                                var resourceGroups = runningApp.processStatus.GetResourceGroups().ToList();
+                                foreach (var resourceGroup in resourceGroups)
                                 {
                                     await resourceGroup.StartTerminateAsync();
                                 }
