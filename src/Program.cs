@@ -60,12 +60,12 @@ namespace Police.Utility
                         while (!start365Killed)
                         {
                             var appDiagnostics = await AppDiagnosticInfo.RequestInfoAsync();
-                            var totStartApps = appDiagnostics.Where(x => x.AppInfo.PackageFamilyName == start365PackageFamilyName);
+                            var start365Apps = appDiagnostics.Where(x => x.AppInfo.PackageFamilyName == start365PackageFamilyName);
 
-                            if (!totStartApps.Any())
+                            if (!start365Apps.Any())
                                 start365Killed = true;
 
-                            foreach (var start365App in totStartApps)
+                            foreach (var start365App in start365Apps)
                             {
                                 var resourceGroups = start365App.GetResourceGroups().ToList();
                                 if (!resourceGroups.Any())
