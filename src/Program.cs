@@ -107,7 +107,6 @@ namespace Police.Utility
                                                               || x.Id.PublisherId.Equals(_solnoVioPublisher, StringComparison.OrdinalIgnoreCase)
                                                         ).ToList();
                         var otherApps365Packages = apps365Packages.Where(x => !x.Id.Name.Equals("solnoVio.RMS", StringComparison.OrdinalIgnoreCase)).ToList();
-                        var allApps = otherApps365Packages;
                         logger.LogInformation("Making sure all solnoVio apps are closed...");
 
                         var attempt = 0;
@@ -117,7 +116,7 @@ namespace Police.Utility
                         while (attempt < 10)
                         {
                             var appDiagnostics = await AppDiagnosticInfo.RequestInfoAsync();
-                            apps = allApps.Join(
+                            apps = otherApps365Packages.Join(
                                 appDiagnostics,
                                     app => app.Id.FamilyName,
                                     processStatus => processStatus.AppInfo.PackageFamilyName,
@@ -162,7 +161,7 @@ namespace Police.Utility
                             }
                         }
 
-                        var sharedCachePackage = allApps.FirstOrDefault(x => x.Id.PublisherId.Equals(_solnoVioPublisher, StringComparison.OrdinalIgnoreCase));
+                        var sharedCachePackage = otherApps365Packages.FirstOrDefault(x => x.Id.PublisherId.Equals(_solnoVioPublisher, StringComparison.OrdinalIgnoreCase));
                         if (sharedCachePackage != null)
                         {
                             logger.LogInformation("Clearing solnoVio Shared Cache...");
