@@ -210,7 +210,7 @@ namespace Police.Utility
                             catch (Exception e)
                             {
                                 telemetryClient.TrackException(e);
-                                logger.LogError($"Unable to clear shared cache");
+                                logger.LogError("Unable to clear shared cache");
                             }
                         }
 
@@ -240,7 +240,7 @@ namespace Police.Utility
 
                         break;
                     default:
-                        logger.LogError($"Invalid clear option provided: {args.ToList().FirstOrDefault() ?? "(no option provided)"}");
+                        logger.LogError($"Invalid clear option provided: {args.FirstOrDefault() ?? "(no option provided)"}");
                         await Task.Delay(1000);
                         break;
                 }
